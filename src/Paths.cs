@@ -79,6 +79,20 @@ namespace TorleNix
             }
         }
 
+        /// <summary>
+        /// The tray's own home: the copy that runs from here is not locked by npm upgrades.
+        /// </summary>
+        public static string TrayHomeDir
+        {
+            get
+            {
+                return Path.Combine(
+                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                    "elvarix-mcp",
+                    "tray");
+            }
+        }
+
         public static string AutostartDefaultPath
         {
             get { return Path.Combine(DataDir, "autostart-default.txt"); }

@@ -188,7 +188,7 @@ namespace TorleNix
         {
             // The trailing separator means a sibling such as "...tmp-ab12Extra" is not counted as
             // under root.
-            var full = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+            var full = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             return target.StartsWith(full, StringComparison.OrdinalIgnoreCase);
         }
     }
