@@ -58,4 +58,5 @@ for version in 0.1.0 0.2.0; do python3 "$here/elvarix-dwg-kb/build_wheel.py" "$v
 echo "export TORLENIX_NPM_REGISTRY=$registry"
 echo "export TORLENIX_MIRROR=$mirror"
 echo "export PIP_NO_INDEX=1"
+echo "export TORLENIX_MIRROR_DIR=$state/mirror"
 echo "export PIP_FIND_LINKS=$state/pip"
