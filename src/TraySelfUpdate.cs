@@ -94,14 +94,15 @@ namespace TorleNix
 
         private static Version Current
         {
-            get { return new Version(BuildInfo.TrayVersion); }
+            get { return VersionUtil.Parse(BuildInfo.TrayVersion); }
         }
 
+        /// <summary>The assembly version as major.minor.build, comparable with Current.</summary>
         private static Version VersionOf(string path)
         {
             try
             {
-                return File.Exists(path) ? AssemblyName.GetAssemblyName(path).Version : null;
+                return File.Exists(path) ? VersionUtil.Parse(AssemblyName.GetAssemblyName(path).Version.ToString()) : null;
             }
             catch
             {
