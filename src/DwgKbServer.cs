@@ -292,6 +292,7 @@ namespace TorleNix
                 if (!process.HasExited)
                 {
                     process.Kill();
+                    process.WaitForExit(5000);
                 }
             }
             catch (ArgumentException)
