@@ -136,6 +136,7 @@ namespace TorleNix.Tests
             var item = Item(text);
             Assert.True(item.Enabled, text + " is disabled");
             item.PerformClick();
+            Watch();
         }
 
         /// <summary>Runs the message loop (the tray's 1-second timer included) until the condition holds.</summary>
