@@ -28,7 +28,7 @@ namespace TorleNix.Tests
         }
 
         [Fact]
-        public void ExitDuringATaskAsksFirstAndLeavesTheServerRunning()
+        public void ExitDuringATaskAsksFirstAndLeavesTheServerRunningForTheNextTray()
         {
             using (var tray = Running(false))
             {
@@ -43,6 +43,12 @@ namespace TorleNix.Tests
                 tray.Click("退出托盘");
                 Assert.True(exited);
                 Assert.True(Tray.Listening(tray.Port));
+
+                tray.App.Dispose();
+                tray.Start().Pump(() => tray.State.StartsWith("MCP 服务：运行中"), "the next tray adopts the server");
+                Assert.Contains("adopted running server pid=", tray.Log);
+                tray.Click("停止 MCP 服务");
+                tray.Pump(() => tray.State.StartsWith("MCP 服务：已停止") && !Tray.Listening(tray.Port), "adopted server stopped");
             }
         }
     }

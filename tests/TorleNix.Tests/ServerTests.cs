@@ -106,6 +106,11 @@ namespace TorleNix.Tests
                 Assert.Contains(tray.Dialogs, d => d.Contains("尚未安装 @lisp MCP Server。"));
                 ex = Assert.Throws<TrayException>(() => tray.Field<ServerManager>("_server").Start());
                 Assert.StartsWith("尚未安装 @lisp MCP Server", ex.Message);
+
+                tray.Field<TrayConfig>("_config").NodePath = Paths.TrayConfigPath;
+                tray.Field<TrayConfig>("_config").ServerScript = Tray.ServerScript;
+                tray.Click("启动 MCP 服务");
+                Assert.Contains(tray.Dialogs, d => d.StartsWith("@lisp MCP 托盘 - 启动服务失败|启动 node 失败："));
             }
         }
     }
