@@ -24,8 +24,8 @@ namespace TorleNix
             try
             {
                 using (var process = Create(file, arguments, encoding, null,
-                    delegate(object sender, DataReceivedEventArgs e) { if (e.Data != null) lock (output) { output.AppendLine(e.Data); } },
-                    delegate(object sender, DataReceivedEventArgs e) { if (e.Data != null) lock (error) { error.AppendLine(e.Data); } }))
+                    delegate(object sender, DataReceivedEventArgs e) { if (e.Data != null) output.AppendLine(e.Data); },
+                    delegate(object sender, DataReceivedEventArgs e) { if (e.Data != null) error.AppendLine(e.Data); }))
                 {
                     process.Start();
                     process.BeginOutputReadLine();
@@ -33,11 +33,13 @@ namespace TorleNix
                     if (!process.WaitForExit(timeoutMs))
                     {
                         try { process.Kill(); } catch { }
-                        return output.ToString() + error.ToString();
                     }
-                    // The parameterless wait lets the asynchronous readers reach the end of both streams.
-                    process.WaitForExit();
-                    exitCode = process.ExitCode;
+                    else
+                    {
+                        // The parameterless wait lets the asynchronous readers reach the end of both streams.
+                        process.WaitForExit();
+                        exitCode = process.ExitCode;
+                    }
                 }
             }
             catch (Exception ex)
@@ -45,13 +47,7 @@ namespace TorleNix
                 exitCode = -1;
                 return ex.Message;
             }
-            lock (output)
-            {
-                lock (error)
-                {
-                    return output.ToString() + error.ToString();
-                }
-            }
+            return output.ToString() + error.ToString();
         }
 
         /// <summary>The first file of that name in a folder of PATH, else null.</summary>
