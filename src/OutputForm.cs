@@ -47,6 +47,7 @@ namespace TorleNix
 
             var panel = new Panel();
             panel.Dock = DockStyle.Fill;
+            panel.Width = Width;
             var copy = new Button();
             copy.Text = "复制";
             copy.Width = 84;

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Windows.Forms;
 using Xunit;
 
 namespace TorleNix.Tests
@@ -45,6 +46,8 @@ namespace TorleNix.Tests
                 {
                     Assert.Contains(line, text);
                 }
+                var buttons = Application.OpenForms.OfType<OutputForm>().Last().Controls[0].Controls[2];
+                Assert.All(buttons.Controls.Cast<Control>(), b => Assert.True(buttons.ClientRectangle.Contains(b.Bounds), b.Text + " at " + b.Bounds));
 
                 tray.Click("关于 @lisp MCP…");
                 Assert.Contains(tray.Dialogs, d => d.StartsWith("关于 @lisp MCP 托盘|") && d.Contains("服务版本：v1.0.0") && d.Contains("端口：" + tray.Port));
