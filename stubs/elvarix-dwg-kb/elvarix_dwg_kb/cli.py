@@ -63,7 +63,10 @@ def make_handler(kb):
             self.answer(200, kb.build())
 
         def log_message(self, fmt, *args):
-            print("%s %s" % (self.address_string(), fmt % args), flush=True)
+            try:
+                print("%s %s" % (self.address_string(), fmt % args), flush=True)
+            except OSError:
+                pass
 
     return Handler
 
