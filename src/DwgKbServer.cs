@@ -100,7 +100,8 @@ namespace TorleNix
             }
             try
             {
-                return !Process.GetProcessById(pid).HasExited;
+                var process = Process.GetProcessById(pid);
+                return !process.HasExited && IsKnowledgeBaseProcess(process.ProcessName);
             }
             catch
             {
@@ -289,7 +290,7 @@ namespace TorleNix
             try
             {
                 var process = Process.GetProcessById(pid);
-                if (!process.HasExited)
+                if (!process.HasExited && IsKnowledgeBaseProcess(process.ProcessName))
                 {
                     process.Kill();
                     process.WaitForExit(5000);

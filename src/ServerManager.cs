@@ -260,7 +260,7 @@ namespace TorleNix
                 if (File.Exists(Paths.PidPath) && int.TryParse(File.ReadAllText(Paths.PidPath).Trim(), out pid))
                 {
                     var process = Process.GetProcessById(pid);
-                    if (!process.HasExited)
+                    if (!process.HasExited && process.ProcessName.Equals("node", StringComparison.OrdinalIgnoreCase))
                     {
                         _process = process;
                         AppLog.Write("adopted running server pid=" + pid);

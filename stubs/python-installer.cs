@@ -1,6 +1,8 @@
 // Stand-in for the Python Windows installer (python-X.Y.Z-amd64.exe), built with mcs: for
 // "/quiet ... TargetDir=DIR ..." it makes a venv in DIR from the python3 of PATH
-// (python3 -m venv --copies) and writes DIR/python.exe, a script that runs the venv's python.
+// (python3 -m venv --copies) and writes DIR/python.exe, a script that runs a copy of the venv's
+// python named bin/python.exe, so that Mono names the process "python" as Windows does (for a
+// process it started, only when the program that runs has the started file's name).
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -27,8 +29,10 @@ static class PythonInstaller
         {
             return code;
         }
+        var python = Path.Combine(target, "bin", "python.exe");
+        File.Copy(Path.Combine(target, "bin", "python"), python);
         var launcher = Path.Combine(target, "python.exe");
-        File.WriteAllText(launcher, "#!/bin/sh\nexec \"" + Path.Combine(target, "bin", "python") + "\" \"$@\"\n");
+        File.WriteAllText(launcher, "#!/bin/sh\nexec \"" + python + "\" \"$@\"\n");
         return Run("chmod", "+x \"" + launcher + "\"");
     }
 

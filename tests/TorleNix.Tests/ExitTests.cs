@@ -49,6 +49,14 @@ namespace TorleNix.Tests
                 Assert.Contains("adopted running server pid=", tray.Log);
                 tray.Click("停止 MCP 服务");
                 tray.Pump(() => tray.State.StartsWith("MCP 服务：已停止") && !Tray.Listening(tray.Port), "adopted server stopped");
+
+                using (var other = System.Diagnostics.Process.Start("sleep", "60"))
+                {
+                    System.IO.File.WriteAllText(Paths.PidPath, other.Id.ToString());
+                    tray.App.Dispose();
+                    Assert.StartsWith("MCP 服务：已停止", tray.Start().State);
+                    other.Kill();
+                }
             }
         }
     }

@@ -142,6 +142,17 @@ namespace TorleNix.Tests
                 tray.Click("停止本地知识库服务");
                 Assert.Equal(0, DwgKbServer.ReadPid());
                 Assert.ThrowsAny<Exception>(() => Process.GetProcessById(second).HasExited.ToString());
+
+                using (var other = Process.Start("sleep", "60"))
+                {
+                    File.WriteAllText(Paths.DwgKbPidPath, other.Id.ToString());
+                    tray.Pump(() => Status(tray) == "图纸知识库：未连接", "未连接");
+                    Assert.True(tray.Item("启动本地知识库服务").Enabled, "a stale pid file naming another program counts as the service");
+                    string error;
+                    Assert.True(DwgKbServer.Stop(out error));
+                    Assert.False(other.HasExited);
+                    other.Kill();
+                }
             }
         }
 
