@@ -212,6 +212,7 @@ namespace TorleNix
         public static Process Start(PythonInfo info, string url, out string error)
         {
             error = null;
+            StreamWriter writer = null;
             try
             {
                 var port = PortOf(url, 8322);
@@ -232,7 +233,6 @@ namespace TorleNix
                 var process = new Process();
                 process.StartInfo = psi;
                 var logPath = Path.Combine(Paths.LogDir, "dwgkb-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".log");
-                StreamWriter writer = null;
                 try
                 {
                     Directory.CreateDirectory(Paths.LogDir);
@@ -243,9 +243,10 @@ namespace TorleNix
                 {
                 }
                 var log = writer;
+                var openStreams = 2;
                 DataReceivedEventHandler handler = delegate(object sender, DataReceivedEventArgs e)
                 {
-                    if (e.Data == null || log == null)
+                    if (log == null)
                     {
                         return;
                     }
@@ -253,7 +254,15 @@ namespace TorleNix
                     {
                         lock (log)
                         {
-                            log.WriteLine(e.Data);
+                            if (e.Data != null)
+                            {
+                                log.WriteLine(e.Data);
+                            }
+                            else if (--openStreams == 0)
+                            {
+                                // Both output streams have ended: the process is gone.
+                                log.Dispose();
+                            }
                         }
                     }
                     catch
@@ -273,6 +282,10 @@ namespace TorleNix
             }
             catch (Exception ex)
             {
+                if (writer != null)
+                {
+                    writer.Dispose();
+                }
                 error = ex.Message;
                 return null;
             }
