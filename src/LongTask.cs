@@ -160,7 +160,11 @@ namespace TorleNix
 
             try
             {
-                process.WaitForExit(2000);
+                // Only the wait without a timeout also waits for the asynchronous output readers to end.
+                if (process.WaitForExit(2000))
+                {
+                    process.WaitForExit();
+                }
             }
             catch
             {
