@@ -526,6 +526,7 @@ namespace TorleNix
             int delayMinutes = _autoInstallFailures <= 1 ? 1 : (_autoInstallFailures <= 2 ? 5 : 30);
             _autoInstallRetryAt = DateTime.UtcNow.AddMinutes(delayMinutes);
             AppLog.Write("auto-install 第 " + _autoInstallFailures + " 次失败，" + delayMinutes + " 分钟后重试");
+            _portableNodeAttempted = false;
             SaveBootstrapState();
         }
 
@@ -2350,6 +2351,10 @@ namespace TorleNix
             if (process == null)
             {
                 task.Dispose();
+                if (_bootstrapMode)
+                {
+                    ScheduleAutoInstallRetry();
+                }
                 ShowError(title, "找不到可用的 npm，请检查 Node.js 安装。");
                 return;
             }

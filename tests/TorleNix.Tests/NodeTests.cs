@@ -76,6 +76,20 @@ namespace TorleNix.Tests
                 var state = File.ReadAllLines(Paths.BootstrapStatePath);
                 Assert.Equal("1", state[1]);
                 Assert.InRange((DateTime.Parse(state[0]).ToUniversalTime() - DateTime.UtcNow).TotalSeconds, 30, 60);
+
+                tray.SetField("_autoInstallRetryAt", DateTime.UtcNow);
+                tray.Pump(() => tray.Log.Contains("auto-install 第 2 次失败"), "the retried download", 30);
+            }
+        }
+
+        [Fact]
+        public void AutoInstallWithNodeButNoNpmBacksOffInsteadOfAskingAtEveryTick()
+        {
+            using (var tray = new Tray(c => { c.AutoInstall = true; c.NodePath = Tray.Node; }).Start())
+            {
+                tray.Pump(() => tray.Log.Contains("auto-install 第 1 次失败，1 分钟后重试"), "the back-off", 30);
+                tray.Pump(3);
+                Assert.Single(tray.Log.Split('\n'), line => line.Contains("找不到可用的 npm"));
             }
         }
 
