@@ -1701,6 +1701,10 @@ namespace TorleNix
             _restartAfterTask = false;
             _taskElevated = false;
             _showTaskWindow = showWindow;
+            if (_taskWindow != null && !_taskWindow.IsDisposed)
+            {
+                try { _taskWindow.Close(); } catch { }
+            }
             _taskWindow = null;
             task.Attach(process);
             if (showWindow)
