@@ -2078,8 +2078,6 @@ namespace TorleNix
             _nodeMsiLog = null;
             _nodeMsiPath = null;
             _nodeNeedsReboot = false;
-            _restartAfterNodeInstall = IsServerBusy();
-            StopServerForUpdate();
             RunWingetTask(winget, "install --id OpenJS.NodeJS.LTS -e --accept-source-agreements --accept-package-agreements");
         }
 
@@ -2312,9 +2310,12 @@ namespace TorleNix
                 delegate(object sender, DataReceivedEventArgs e) { if (e.Data != null) task.AppendLine(e.Data); });
             if (process == null)
             {
+                task.Dispose();
                 ShowError("安装 Node.js", "无法启动 winget。");
                 return;
             }
+            _restartAfterNodeInstall = IsServerBusy();
+            StopServerForUpdate();
             _task = task;
             _taskAction = "node";
             _restartAfterTask = false;
