@@ -31,7 +31,7 @@ namespace TorleNix
                 // body, so one stalled call can block for about two such waits.
                 req.Timeout = timeoutMs;
                 req.ReadWriteTimeout = timeoutMs;
-                req.UserAgent = "torlenix/1.12.6";
+                req.UserAgent = "torlenix/" + Program.AppVersion;
                 using (var resp = (HttpWebResponse)req.GetResponse())
                 using (var stream = resp.GetResponseStream())
                 using (var reader = new StreamReader(stream, Encoding.UTF8))
@@ -65,7 +65,7 @@ namespace TorleNix
             req.Timeout = timeoutMs;
             req.ReadWriteTimeout = timeoutMs;
             req.ContentType = "application/json";
-            req.UserAgent = "torlenix/1.12.6";
+            req.UserAgent = "torlenix/" + Program.AppVersion;
             // The key header is sent only when a key is set, so a service without a key still
             // accepts an empty setting.
             if (!string.IsNullOrEmpty(apiKey))
@@ -156,7 +156,7 @@ namespace TorleNix
                 req.KeepAlive = false;
                 req.Timeout = timeoutMs;
                 req.ReadWriteTimeout = timeoutMs;
-                req.UserAgent = "torlenix/1.12.6";
+                req.UserAgent = "torlenix/" + Program.AppVersion;
 
                 string body;
                 using (var resp = (HttpWebResponse)req.GetResponse())

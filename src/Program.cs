@@ -9,7 +9,7 @@ namespace TorleNix
 {
     internal static class Program
     {
-        internal const string AppVersion = "1.12.6";
+        internal const string AppVersion = BuildInfo.TrayVersion;
         /// <summary>
         /// The "Local\" prefix scopes the mutex to the current logon session, so each signed-in
         /// user can run one copy.

@@ -84,7 +84,7 @@ namespace TorleNix
                     File.Delete(_filePath);
                 }
                 _client = new WebClient();
-                _client.Headers.Add("User-Agent", "torlenix/1.12.6");
+                _client.Headers.Add("User-Agent", "torlenix/" + Program.AppVersion);
                 _client.DownloadProgressChanged += OnProgress;
                 _client.DownloadFileCompleted += OnCompleted;
                 _client.DownloadFileAsync(new Uri(_url), _filePath);

@@ -295,7 +295,7 @@ namespace TorleNix
             exit.Click += (a, b) => ExitApplication();
 
             ToolStripMenuItem agentChat = new ToolStripMenuItem("打开 Agent Chat");
-            agentChat.ToolTipText = "在浏览器打开 https://mcp-portal.example/agent/chat";
+            agentChat.ToolTipText = "在浏览器打开 " + AgentChatUrl;
             agentChat.Click += delegate { OpenUrl(AgentChatUrl); };
 
             _logsMenu = CreateSubmenu("日志与诊断");
@@ -394,7 +394,7 @@ namespace TorleNix
 
             if (!_silent)
             {
-                Balloon("@lisp MCP 托盘已启动", "双击图标打开 https://mcp-portal.example/agent/chat，右键查看更多操作。", ToolTipIcon.Info);
+                Balloon("@lisp MCP 托盘已启动", "双击图标打开 " + AgentChatUrl + "，右键查看更多操作。", ToolTipIcon.Info);
             }
         }
 
@@ -3041,7 +3041,7 @@ namespace TorleNix
 
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("@lisp MCP 托盘 诊断信息");
-            sb.AppendLine("托盘版本     : v1.12.6");
+            sb.AppendLine("托盘版本     : v" + Program.AppVersion);
             sb.AppendLine("托盘路径     : " + Application.ExecutablePath);
             sb.AppendLine("生成时间     : " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
             sb.AppendLine("操作系统     : " + Environment.OSVersion.VersionString);
@@ -3120,7 +3120,7 @@ namespace TorleNix
         {
             ServerInfo info = ServerLocator.Resolve(_config, false);
             MessageBox.Show(
-                "@lisp MCP Server 托盘管理工具\r\n版本 v1.12.6\r\n\r\n服务版本：" + info.VersionText + "\r\n端口：" + _config.Port + "\r\n\r\n双击托盘图标打开 https://mcp-portal.example/agent/chat；\r\n右键菜单可启动/停止服务、\r\n检查更新、升级、安装以及设置开机自启。\r\n托盘随 @lisp/mcp 自动升级（默认每小时检查一次）；\r\n知识库（elvarix-dwg-kb）同样自动安装、自动升级、异常自愈。\r\n\r\n项目主页：https://code-host.example/mcp-tray",
+                "@lisp MCP Server 托盘管理工具\r\n版本 v" + Program.AppVersion + "\r\n\r\n服务版本：" + info.VersionText + "\r\n端口：" + _config.Port + "\r\n\r\n双击托盘图标打开 " + AgentChatUrl + "；\r\n右键菜单可启动/停止服务、\r\n检查更新、升级、安装以及设置开机自启。\r\n托盘随 @lisp/mcp 自动升级（默认每小时检查一次）；\r\n知识库（elvarix-dwg-kb）同样自动安装、自动升级、异常自愈。\r\n\r\n项目主页：https://code-host.example/mcp-tray",
                 "关于 @lisp MCP 托盘", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
