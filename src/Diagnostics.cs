@@ -13,7 +13,7 @@ namespace TorleNix
     /// </summary>
     internal static class DwgKbClient
     {
-        /// <summary>GET /health，返回知识库连接状态。0 抛出，所有失败都封装进 status.Error。</summary>
+        /// <summary>GET /health，返回知识库连接状态。不抛出，所有失败都封装进 status.Error。</summary>
         public static DwgKbStatus Check(string baseUrl, int timeoutMs)
         {
             // Check never throws: every failure, from a bad address to a timeout or an HTTP error

@@ -29,13 +29,13 @@ namespace TorleNix
                 {
                     return "运行环境：未检测到 Python 3.10+（可自动安装）";
                 }
-                var sb = "运行环境：Python " + (Version ?? "?");
-                sb += " · 本机包 " + (HasPackage ? "v" + PackageVersion : "未安装");
+                var text = "运行环境：Python " + (Version ?? "?");
+                text += " · 本机包 " + (HasPackage ? "v" + PackageVersion : "未安装");
                 if (!HasPip)
                 {
-                    sb += " · pip 不可用";
+                    text += " · pip 不可用";
                 }
-                return sb;
+                return text;
             }
         }
     }

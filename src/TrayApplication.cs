@@ -949,13 +949,13 @@ namespace TorleNix
                 _dwgKbMenu.Text = connected ? "图纸知识库" : "图纸知识库（未连接）";
             }
 
-            bool localBusy = local && !_dwgKbBuilding && !_pythonInstalling && !TaskBusy();
+            bool localIdle = local && !_dwgKbBuilding && !_pythonInstalling && !TaskBusy();
             _dwgKbStartItem.Visible = local;
-            _dwgKbStartItem.Enabled = localBusy && pythonOk && !connected && !serverRunning;
+            _dwgKbStartItem.Enabled = localIdle && pythonOk && !connected && !serverRunning;
             _dwgKbStopItem.Visible = local;
-            _dwgKbStopItem.Enabled = localBusy && (serverRunning || connected);
+            _dwgKbStopItem.Enabled = localIdle && (serverRunning || connected);
             _dwgKbRestartItem.Visible = local;
-            _dwgKbRestartItem.Enabled = localBusy && pythonOk && (serverRunning || connected);
+            _dwgKbRestartItem.Enabled = localIdle && pythonOk && (serverRunning || connected);
 
             _dwgKbAutoStartItem.Checked = _config.DwgKbAutoStart;
             _dwgKbAutoStartItem.Enabled = local;
@@ -1090,19 +1090,19 @@ namespace TorleNix
                 ShowError("停止知识库失败", "端口 " + port + " 上没有运行中的知识库服务。");
                 return false;
             }
-            string processInfo;
-            int pid = DwgKbServer.FindListener(port, out processInfo);
+            string imageName;
+            int pid = DwgKbServer.FindListener(port, out imageName);
             if (pid <= 0)
             {
                 ShowError("停止知识库失败", "无法确定端口 " + port + " 上的进程。");
                 return false;
             }
-            if (!DwgKbServer.IsKnowledgeBaseProcess(processInfo))
+            if (!DwgKbServer.IsKnowledgeBaseProcess(imageName))
             {
-                ShowError("停止知识库失败", "端口 " + port + " 被 " + (processInfo ?? "未知进程") + "（PID " + pid + "）占用，不像是知识库服务，已取消。");
+                ShowError("停止知识库失败", "端口 " + port + " 被 " + (imageName ?? "未知进程") + "（PID " + pid + "）占用，不像是知识库服务，已取消。");
                 return false;
             }
-            string who = string.IsNullOrEmpty(processInfo) ? "python" : processInfo;
+            string who = string.IsNullOrEmpty(imageName) ? "python" : imageName;
             DialogResult result = MessageBox.Show("端口 " + port + " 上的知识库不是托盘启动的：\r\n\r\n" + who + "（PID " + pid + "）\r\n\r\n停止它吗？如果它由 Windows 服务/系统服务启动，建议改用服务管理器。",
                 "@lisp MCP 托盘 - 知识库", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
             return result == DialogResult.Yes;
@@ -1227,8 +1227,8 @@ namespace TorleNix
             PythonInfo snapshot = info;
             ThreadPool.QueueUserWorkItem(delegate
             {
-                string output;
-                string latest = PythonRunner.CheckLatestVersion(snapshot, "elvarix-dwg-kb", out output);
+                string error;
+                string latest = PythonRunner.CheckLatestVersion(snapshot, "elvarix-dwg-kb", out error);
                 bool newer = !string.IsNullOrEmpty(latest) && VersionUtil.IsNewer(latest, snapshot.PackageVersion);
                 lock (_dwgKbLock)
                 {
@@ -1241,7 +1241,7 @@ namespace TorleNix
                 }
                 if (string.IsNullOrEmpty(latest))
                 {
-                    AppLog.Write("dwg-kb update check failed: " + output);
+                    AppLog.Write("dwg-kb update check failed: " + error);
                 }
                 else if (newer)
                 {
@@ -1884,10 +1884,10 @@ namespace TorleNix
             ServerInfo existing = ServerLocator.Resolve(_config, true);
             if (!string.IsNullOrEmpty(existing.NodePath))
             {
-                DialogResult keep = MessageBox.Show(
+                DialogResult answer = MessageBox.Show(
                     "检测到已有 Node.js：\r\n" + existing.NodePath + "\r\n\r\n仍要下载并安装 v" + _config.NodeVersion + "（" + arch + "）吗？\r\n安装会覆盖现有的 Node.js。",
                     "@lisp MCP 托盘", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
-                if (keep != DialogResult.Yes) return;
+                if (answer != DialogResult.Yes) return;
             }
 
             string version = _config.NodeVersion;
@@ -2275,20 +2275,20 @@ namespace TorleNix
 
         private bool TryApplyTraySelfUpdate(ServerInfo info, bool startServerAfter)
         {
-            string error;
-            if (!TraySelfUpdate.TryApplyUpdate(info, startServerAfter, out error))
+            string detail;
+            if (!TraySelfUpdate.TryApplyUpdate(info, startServerAfter, out detail))
             {
-                if (!string.IsNullOrEmpty(error))
+                if (!string.IsNullOrEmpty(detail))
                 {
-                    AppLog.Write("tray-selfupdate: " + error);
+                    AppLog.Write("tray-selfupdate: " + detail);
                     if (!_silent)
                     {
-                        Balloon("托盘未能自动更新", error + "\r\n可稍后手动重启托盘以应用新版本。", ToolTipIcon.Warning);
+                        Balloon("托盘未能自动更新", detail + "\r\n可稍后手动重启托盘以应用新版本。", ToolTipIcon.Warning);
                     }
                 }
                 return false;
             }
-            AppLog.Write("tray-selfupdate: " + error);
+            AppLog.Write("tray-selfupdate: " + detail);
             if (!_silent)
             {
                 Balloon("托盘更新", "托盘程序已更新，正在重启以应用新版本…", ToolTipIcon.Info);
@@ -2517,11 +2517,11 @@ namespace TorleNix
             }
 
             ServerLocator.Invalidate();
-            ServerInfo info2 = ServerLocator.Resolve(_config, true);
+            ServerInfo serverInfo = ServerLocator.Resolve(_config, true);
             if (action == "install" || action == "upgrade" || action == "upgrade-auto")
             {
                 _installStopRetries = 0;
-                AppLog.Write("edge-js: " + EdgeNativeSupport.Repair(info2));
+                AppLog.Write("edge-js: " + EdgeNativeSupport.Repair(serverInfo));
             }
 
             if (action == "check" || action == "check-silent" || action == "check-auto")
@@ -2547,7 +2547,7 @@ namespace TorleNix
                 }
                 AppLog.Write("latest version: " + latest);
 
-                if (!info2.IsInstalled)
+                if (!serverInfo.IsInstalled)
                 {
                     if (!_silent && !auto)
                     {
@@ -2557,25 +2557,25 @@ namespace TorleNix
                     return;
                 }
 
-                if (VersionUtil.IsNewer(latest, info2.Version))
+                if (VersionUtil.IsNewer(latest, serverInfo.Version))
                 {
                     if (auto)
                     {
-                        AppLog.Write("auto-upgrade: 发现新版本 " + latest + "（当前 " + info2.VersionText + "），开始自动升级");
+                        AppLog.Write("auto-upgrade: 发现新版本 " + latest + "（当前 " + serverInfo.VersionText + "），开始自动升级");
                         if (!_silent)
                         {
-                            Balloon("正在自动升级", "@lisp MCP Server v" + latest + " 已发布（当前 " + info2.VersionText + "），正在后台升级。", ToolTipIcon.Info);
+                            Balloon("正在自动升级", "@lisp MCP Server v" + latest + " 已发布（当前 " + serverInfo.VersionText + "），正在后台升级。", ToolTipIcon.Info);
                         }
                         AutoUpgradeServer();
                     }
                     else
                     {
-                        Balloon("发现新版本", "@lisp MCP Server v" + latest + " 可用（当前 " + info2.VersionText + "）。右键托盘图标 → 升级到最新版。", ToolTipIcon.Info);
+                        Balloon("发现新版本", "@lisp MCP Server v" + latest + " 可用（当前 " + serverInfo.VersionText + "）。右键托盘图标 → 升级到最新版。", ToolTipIcon.Info);
                     }
                 }
-                else if (!string.IsNullOrEmpty(info2.Version) && action == "check")
+                else if (!string.IsNullOrEmpty(serverInfo.Version) && action == "check")
                 {
-                    Balloon("已是最新版本", "当前版本 " + info2.VersionText + "。", ToolTipIcon.Info);
+                    Balloon("已是最新版本", "当前版本 " + serverInfo.VersionText + "。", ToolTipIcon.Info);
                 }
                 UpdateUi();
                 return;
@@ -2583,17 +2583,17 @@ namespace TorleNix
 
             if (action == "upgrade-auto")
             {
-                if (!string.IsNullOrEmpty(info2.Version))
+                if (!string.IsNullOrEmpty(serverInfo.Version))
                 {
-                    _latestVersion = info2.Version;
+                    _latestVersion = serverInfo.Version;
                 }
-                AppLog.Write("auto-upgrade: 已升级到 " + info2.VersionText);
+                AppLog.Write("auto-upgrade: 已升级到 " + serverInfo.VersionText);
                 if (!_silent)
                 {
-                    Balloon("自动升级完成", "已升级到 " + info2.VersionText + "。", ToolTipIcon.Info);
+                    Balloon("自动升级完成", "已升级到 " + serverInfo.VersionText + "。", ToolTipIcon.Info);
                 }
                 ServerLocator.Invalidate();
-                if (TryApplyTraySelfUpdate(info2, restartAfter))
+                if (TryApplyTraySelfUpdate(serverInfo, restartAfter))
                 {
                     return;
                 }
@@ -2604,12 +2604,12 @@ namespace TorleNix
 
             if (action == "install" || action == "upgrade")
             {
-                if (!string.IsNullOrEmpty(info2.Version))
+                if (!string.IsNullOrEmpty(serverInfo.Version))
                 {
-                    _latestVersion = info2.Version;
+                    _latestVersion = serverInfo.Version;
                 }
-                Balloon("安装完成", (action == "install" ? "已安装 " : "已升级到 ") + info2.VersionText + "。", ToolTipIcon.Info);
-                if (TryApplyTraySelfUpdate(info2, restartAfter || _config.AutoStartServer))
+                Balloon("安装完成", (action == "install" ? "已安装 " : "已升级到 ") + serverInfo.VersionText + "。", ToolTipIcon.Info);
+                if (TryApplyTraySelfUpdate(serverInfo, restartAfter || _config.AutoStartServer))
                 {
                     return;
                 }
