@@ -94,8 +94,7 @@ namespace TorleNix
                 using (var stream = response.GetResponseStream())
                 using (var reader = new StreamReader(stream, Encoding.UTF8))
                 {
-                    var json = reader.ReadToEnd();
-                    Parse(json, snapshot);
+                    Parse(reader.ReadToEnd(), snapshot);
                 }
 
                 snapshot.Ok = true;

@@ -1224,12 +1224,11 @@ namespace TorleNix
         private void StartDwgKbVersionCheck(PythonInfo info)
         {
             _dwgKbUpdateChecking = true;
-            PythonInfo snapshot = info;
             ThreadPool.QueueUserWorkItem(delegate
             {
                 string error;
-                string latest = PythonRunner.CheckLatestVersion(snapshot, "elvarix-dwg-kb", out error);
-                bool newer = !string.IsNullOrEmpty(latest) && VersionUtil.IsNewer(latest, snapshot.PackageVersion);
+                string latest = PythonRunner.CheckLatestVersion(info, "elvarix-dwg-kb", out error);
+                bool newer = !string.IsNullOrEmpty(latest) && VersionUtil.IsNewer(latest, info.PackageVersion);
                 lock (_dwgKbLock)
                 {
                     _dwgKbUpdateChecking = false;
@@ -1245,7 +1244,7 @@ namespace TorleNix
                 }
                 else if (newer)
                 {
-                    AppLog.Write("dwg-kb update: " + snapshot.PackageVersion + " -> " + latest);
+                    AppLog.Write("dwg-kb update: " + info.PackageVersion + " -> " + latest);
                 }
             });
         }
@@ -1892,11 +1891,9 @@ namespace TorleNix
 
             string version = _config.NodeVersion;
             string url = BuildNodeMsiUrl(version, arch);
-            string dir = Paths.DownloadDir;
             _restartAfterNodeInstall = false;
             _nodeNeedsReboot = false;
-            string fileName = "node-v" + version + "-" + arch + ".msi";
-            string msiPath = Path.Combine(dir, fileName);
+            string msiPath = Path.Combine(Paths.DownloadDir, "node-v" + version + "-" + arch + ".msi");
             _downloadVersion = version;
             _downloadArch = arch;
             _downloadUrl = url;
@@ -3151,7 +3148,7 @@ namespace TorleNix
                 if (!Directory.Exists(Paths.LogDir)) return null;
                 string[] files = Directory.GetFiles(Paths.LogDir, "server-*.log");
                 if (files.Length == 0) return null;
-                Array.Sort(files, System.StringComparer.OrdinalIgnoreCase);
+                Array.Sort(files, StringComparer.OrdinalIgnoreCase);
                 return files[files.Length - 1];
             }
             catch
