@@ -2238,7 +2238,7 @@ namespace TorleNix
 
         private void CheckUpdate(bool silentCheck, bool autoUpgrade)
         {
-            RunNpmTask("检查更新", NpmRunner.WithRegistry(_config, "view @elvarix/mcp version"), autoUpgrade ? "check-auto" : (silentCheck ? "check-silent" : "check"), false, false);
+            RunNpmTask("检查更新", NpmRunner.WithRegistry(_config, "view " + ServerLocator.PackageName + " version"), autoUpgrade ? "check-auto" : (silentCheck ? "check-silent" : "check"), false, false);
         }
 
         private void MaybeAutoUpgrade()
@@ -2394,7 +2394,7 @@ namespace TorleNix
             ServerInfo info = ServerLocator.Resolve(_config, true);
             string arguments = action == "upgrade" || action == "install"
                 ? NpmRunner.InstallServerArgs(_config)
-                : NpmRunner.WithRegistry(_config, "view @elvarix/mcp version");
+                : NpmRunner.WithRegistry(_config, "view " + ServerLocator.PackageName + " version");
 
             string commandLine = NpmRunner.BuildCommandLine(info, arguments);
             if (string.IsNullOrEmpty(commandLine))
